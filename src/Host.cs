@@ -1,7 +1,7 @@
 /*
  * Relays one request from standard input to a per-user named pipe and writes the pipe's one-line
  * reply back to standard output, framed the same way. Main reads a frame and hands it to Relay,
- * which tries the pipe with a short connect. If that fails, Stand launches the tray executable and
+ * which tries the pipe with a short connect. If that fails, StartTray launches the tray executable and
  * retries Send until a 15-second deadline. Any exception becomes a JSON error object built with
  * Quote, so every valid frame gets exactly one framed reply.
  */
@@ -49,15 +49,15 @@ internal static class Host {
             // Main's error reply.
             reply = Send(msg, 400);
         } catch (TimeoutException) {
-            reply = Stand(msg);
+            reply = StartTray(msg);
         } catch (IOException) {
-            reply = Stand(msg);
+            reply = StartTray(msg);
         }
         return reply;
     }
 
     // Start the --tray instance and hold the request until its pipe can take it.
-    private static string Stand(string msg) {
+    private static string StartTray(string msg) {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShowLef.exe");
         if (!File.Exists(exe)) throw new Exception("ShowLef.exe not found next to the host");
         ProcessStartInfo psi = new ProcessStartInfo(exe, "--tray");
