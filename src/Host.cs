@@ -36,7 +36,7 @@ internal static class Host {
         return 0;
     }
 
-    private static string Pipe {
+    private static string PipeName {
         // Lowercasing keeps the name the same whatever case the user name is reported in, e.g.
         // "USER" gives "showlef-user".
         get { return "showlef-" + Environment.UserName.ToLowerInvariant(); }
@@ -76,7 +76,7 @@ internal static class Host {
     }
 
     private static string Send(string json, int timeoutMs) {
-        using (NamedPipeClientStream p = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut)) {
+        using (NamedPipeClientStream p = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut)) {
             p.Connect(timeoutMs);
             // The pipe protocol is one message per line, so carriage returns are dropped and line
             // feeds become spaces.
