@@ -43,17 +43,15 @@ internal static class Host {
     }
 
     private static string Relay(string msg) {
-        string reply;
         try {
             // Only timeout and I/O failures start the tray app; any other exception goes up to
             // Main's error reply.
-            reply = Send(msg, 400);
+            return Send(msg, 400);
         } catch (TimeoutException) {
-            reply = StartTray(msg);
+            return StartTray(msg);
         } catch (IOException) {
-            reply = StartTray(msg);
+            return StartTray(msg);
         }
-        return reply;
     }
 
     // Start the --tray instance and hold the request until its pipe can take it.
